@@ -23,6 +23,10 @@ public struct RGB {
 	public static RGB White { get { return Gray(1); }}
 } // struct RGB
 
+public struct HSL {
+	public double Hue, Saturation, Luminance;
+} // struct HSL
+
 public class ColorUtils {
 	/** Convert one color value in HSL space to RGB space. */
 	public static RGB

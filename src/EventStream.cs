@@ -67,7 +67,7 @@ namespace monochrome
 
       public async Task<object> WaitFor(EventFilter filter, TimeSpan timeout)
       {
-         return await WaitFor((ev) => filter(ev), timeout);
+         return await WaitFor(new Func<IRCEvent, object>(ev => filter(ev)), timeout);
       }
 
       public async Task<object> WaitFor(EventFilter filter)

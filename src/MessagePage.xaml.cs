@@ -12,7 +12,7 @@ namespace monochrome
             InitializeComponent();
 
             PreferencesData pd = PreferencesManager.Current;
-            FontDescription fontDsc = pd.fontDesc;
+            FontDesc fontDsc = pd.fontDesc;
             // The saved font and colours are applied before the text, so the message shows in the
             // user's style.
             fontDsc.apply(MessageContent);

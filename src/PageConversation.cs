@@ -112,8 +112,8 @@ namespace monochrome {
         // ui stuff
         //==================================================================
         protected UserControl? CurrentView;
-        ControlImplementations.UserControls.PageConversationContent? _CV {
-            get { return CurrentView as ControlImplementations.UserControls.PageConversationContent; }
+        PageConversationContent? _CV {
+            get { return CurrentView as PageConversationContent; }
         }
         protected virtual RichTextBox? ElemContent { get { return _CV?.IRCContent; } }
         protected ScrollViewer? ElemContentScroll { get { return Platform.FindScrollViewer(ElemContent); } }
@@ -810,7 +810,7 @@ namespace monochrome {
         //==================================================================
         protected virtual UserControl PrepareViewInternal()
         {
-            return new ControlImplementations.UserControls.PageConversationContent();
+            return new PageConversationContent();
         }
         //==================================================================
         // OnViewLoaded

@@ -2036,7 +2036,7 @@ namespace monochrome
         public void printContextOutput(string context, TextLine line, int highlightLevel)
         {
             // Filtered lines are dropped before logging, so they never reach the log either.
-            if (!BSFilter.Test(line.ToString()))
+            if (!BSFilter.Test(new[] { line.ToString() }))
                 return;
 
             try
@@ -3709,7 +3709,7 @@ namespace monochrome
             var startupParam = new ServerStartupScript.Param
             {
                 NickList = (string[])serverParams.nickList.Clone(),
-                ChanList = serverParams.autoJoinChannelsList.Arrayify(),
+                ChanList = ArrayHelper.Arrayify(serverParams.autoJoinChannelsList),
                 NickPassword = serverParams.nickPassword.Get(),
                 NickAccount = serverParams.nickAccount,
                 UserModes = serverParams.userModes,

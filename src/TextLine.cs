@@ -211,9 +211,7 @@ namespace monochrome
                 var text = fn(elem.Text);
                 if (text != "")
                 {
-                    var newElem = new TextLineElem();
-                    newElem.Text = text;
-                    newElem.Style = elem.Style;
+                    var newElem = new TextLineElem { Text = text, Style = elem.Style };
                     ret.Elems.AddLast(newElem);
                 }
             }
@@ -283,9 +281,7 @@ namespace monochrome
             {
                 return;
             }
-            var newElem = new TextLineElem();
-            newElem.Text = text;
-            newElem.Style = style;
+            var newElem = new TextLineElem { Text = text, Style = style };
             newElem.Tag = tag;
             Elems.AddLast(newElem);
         }
