@@ -12,7 +12,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Media;
 using Microsoft.Win32;
 using System.Reflection;
-using PreferencesXMLIO;
 
 #region Shell class
 /// <summary>
@@ -411,6 +410,7 @@ public struct PreferencesData
         io.Process(ref lineCountLimit, "lineCountLimit");
         io.Process(ref aliases, "aliases");
         io.Process(ref hideMessageTypes, "hideMessageTypes");
+        io.Process(ref hideVersion, "hideVersion");
         io.Process(ref bsFilter, "bsFilter");
         io.Process(ref autoReadOnly, "autoReadOnly");
         io.Process(ref encryptPasswords, "encryptPasswords");

@@ -108,6 +108,7 @@ public class PageServer : PageConversation, IServerConnectionDelegate, IDisposab
         catch
         {
             stream.Dispose();
+            throw;
         }
     }
 

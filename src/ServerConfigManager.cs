@@ -489,11 +489,16 @@ namespace monochrome
 		}
 
 		/// <summary>
-		/// A new list is built from a fresh read on each access; the entries are not sorted here.
+		/// A new list is built from a fresh read on each access, sorted by preset name.
 		/// </summary>
 		static public List< KeyValuePair< string, ServerParams > > AutoConnectSorted
 		{
-			get => new( GrabAutoConnectEntries() );
+			get
+			{
+				List< KeyValuePair< string, ServerParams > > result = new( GrabAutoConnectEntries() );
+				result.Sort( autoConnectComparison );
+				return( result );
+			}
 		}
 
 		/// <summary>

@@ -2678,7 +2678,7 @@ namespace monochrome
                                 }
 
                                 var channel = eventData.Data[1];
-                                IRCUtils.BanDescription desc;
+                                IRCUtils.BanDescription desc = new();
 
                                 desc.Mask = eventData.Data[2];
 
@@ -2834,6 +2834,8 @@ namespace monochrome
                     {
                         if (eventData.Data[1] == "ACK" && eventData.Data[2] == "sasl")
                             handleSASL();
+                        else if (eventData.Data[1] == "NAK")
+                            addCommand(new IRCCommand("CAP", "END"));
                     }
                 }
                 else if (eventData.What == "AUTHENTICATE")
@@ -3481,6 +3483,10 @@ namespace monochrome
                                     return;
                                 }
                             }
+
+                            // The reader ends when the server closes the connection.
+                            if (readLinesTask.IsCompleted)
+                                throw new SocketException((int)SocketError.ConnectionReset);
 
                             var command = await pollCommand(TimeSpan.FromSeconds(1));
                             if (command != null)

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using System.Windows;
-using PreferencesXMLIO;
 using System.Windows.Media;
 using System.Globalization;
 using System.Windows.Data;
