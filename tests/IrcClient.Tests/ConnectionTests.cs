@@ -201,16 +201,16 @@ public class ConnectionTests
         Wait.Until(() => c.Loop.Invoke(() => s.PrefixOfNick("alice")) == "@+", "+v");
 
         // Six nicks with MODES=5: two MODE lines.
-        var users = Enumerable.Range(1, 5).Select(i => new RawClient(server.Port, "u" + i)).ToArray();
+        var users = Enumerable.Range(1, 6).Select(i => new RawClient(server.Port, "u" + i)).ToArray();
         try
         {
             foreach (var u in users)
                 u.Join("#chan");
-            Wait.Until(() => c.Loop.Invoke(() => s.HaveNick("u5")), "u5 in #chan");
-            c.Run("/voice #chan bob u1 u2 u3 u4 u5", w);
-            bob.Expect(" MODE #chan +vvvvv ");
-            Assert.EndsWith("u5", bob.Expect(" MODE #chan +v "));
-            Wait.Until(() => c.Loop.Invoke(() => s.PrefixOfNick("u5")) == "+", "voices seen");
+            Wait.Until(() => c.Loop.Invoke(() => s.HaveNick("u6")), "u6 in #chan");
+            c.Run("/op #chan u1 u2 u3 u4 u5 u6", w);
+            bob.Expect(" MODE #chan +ooooo ");
+            Assert.EndsWith("u6", bob.Expect(" MODE #chan +o "));
+            Wait.Until(() => c.Loop.Invoke(() => s.PrefixOfNick("u6")) == "@", "ops seen");
 
             c.Run("/topic #chan new topic", w);
             bob.Expect("TOPIC #chan :new topic");
