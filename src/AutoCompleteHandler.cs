@@ -120,11 +120,12 @@ public class AutoCompleteHandler {
 		}
 
 		string end2;
-		// On the first completion the text after the word, minus its leading separators, is kept;
-		// later completions keep what followed the previously inserted nick.
+		// On the first completion the text after the word is kept, at the start of the line minus
+		// its leading separators (": " follows the nick there); later completions keep what
+		// followed the previously inserted nick.
 		if (this.autoCompleteOffsetEnd < this.autoCompleteOffset) {
 			int end2Pos = pos+len;
-			while (end2Pos < data.Length &&
+			while (pos == 0 && end2Pos < data.Length &&
 			       isSpacing(data[end2Pos]))
 			{
 				end2Pos += 1;

@@ -132,7 +132,7 @@ public class PageChannel : PageConversation, IChannelWindow
         list.ItemsSource = rows;
         foreach (var nick in selected)
             if (m_rows.TryGetValue(nick, out var row))
-                list.SelectedItems.Add(row);
+                list.SelectedItem = row;
     }
 
     string[] SelectedNicks()

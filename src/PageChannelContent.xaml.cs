@@ -111,7 +111,7 @@ namespace monochrome
         {
             // The first size change comes from initial layout, not from the user, so it is not
             // saved.
-            if (e.PreviousSize == Size.Empty)
+            if (e.PreviousSize == new Size(0, 0))
                 return;
 
             if (sender is GridViewColumnHeader header && (header.Tag is string columnName))

@@ -161,6 +161,7 @@ namespace monochrome {
             }
 
             m_drawTheLine = p.drawTheLine;
+            RecolorBacklog();
         }
         protected void ApplyPreferences() {
             ApplyPreferences(PreferencesManager.Current);
@@ -642,6 +643,7 @@ namespace monochrome {
         //==================================================================
         public void Clear()
         {
+            m_lines.Clear();
             ElemContent?.Document?.Blocks?.Clear();
         }
         //==================================================================

@@ -26,7 +26,7 @@ public class PageServer : PageConversation, IServerConnectionDelegate, IDisposab
     // PageConversation
     public override bool OnInput(string arg)
     {
-        Connection.runCommand(Misc.ProcessOutgoing(arg), this);
+        Connection.runCommandAliasable(Misc.ProcessOutgoing(arg), this);
         return true;
     }
 

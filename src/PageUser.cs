@@ -18,7 +18,7 @@ public class PageUser : PageConversation
         string username = UserName;
         if (!Connection.allowInput(username, this))
             return false;
-        Connection.runContextCommand(username, Misc.ProcessOutgoing(arg), this);
+        Connection.runContextCommandAliasable(username, Misc.ProcessOutgoing(arg), this);
         return true;
     }
 
@@ -28,7 +28,7 @@ public class PageUser : PageConversation
         base.HandleNickChange(oldNick, newNick, clash);
         // On a clash the page keeps its old nick. It follows the new one only when the old nick
         // was the user this page is for, and the main window is told so its title can follow.
-        if (!clash && UserName == oldNick)
+        if (!clash && Nicks.Equals(UserName, oldNick))
         {
             m_context = newNick;
             mainWindow?.PageContextChanged(this, newNick);

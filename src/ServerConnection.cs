@@ -32,8 +32,8 @@ namespace monochrome
 
         /// <summary>
         /// An empty message is treated as null, which means "not away". IsAway is assigned only
-        /// when the message itself changes. If the message changes while already away, IsAway stays
-        /// true, so the setter sends nothing to the servers.
+        /// when the message itself changes. A new message while already away is sent to every
+        /// connection.
         /// </summary>
         private static void SetAwayWithMessage(string message)
         {
@@ -42,7 +42,11 @@ namespace monochrome
             if (g_awayMessage != message)
             {
                 g_awayMessage = message;
-                IsAway = (message != null);
+                if (g_isAway && message != null)
+                    foreach (var s in g_connections)
+                        s.applyAway();
+                else
+                    IsAway = (message != null);
             }
         }
 
@@ -801,9 +805,9 @@ namespace monochrome
                                 runCommand("/KICK " + context + " " + n + " ROUNDHOUSE KICK", contextWindow);
                         }
                         else if (word == "/BAN")
-                            runContextCommand(context, "/MODE +b " + param, contextWindow);
+                            runContextCommand(context, "/MODE " + context + " +b " + param, contextWindow);
                         else if (word == "/UNBAN")
-                            runContextCommand(context, "/MODE -b " + param, contextWindow);
+                            runContextCommand(context, "/MODE " + context + " -b " + param, contextWindow);
                         else if (word == "/") // command escaping
                         {
                             if (param.Length > 0)
@@ -1050,7 +1054,7 @@ namespace monochrome
                             kickCommand += " " + kickparts[1];
 
                         runContextCommand(channelName, kickCommand, context);
-                        runContextCommand(channelName, "/MODE +b " + grabBanMask(n), context);
+                        runContextCommand(channelName, "/MODE " + channelName + " +b " + grabBanMask(n), context);
                     }
                 }
                 else if (sec == "/BANLIST")
@@ -2126,7 +2130,7 @@ namespace monochrome
             {
                 onChannelActivity(ctext, nick);
                 if (!CurEventBounced)
-                    isTrigger = IsTrigger(content) && !testHalfIgnore(source);
+                    isTrigger = IsTrigger(content) && !testHalfIgnore(ctext);
             }
             printContextOutput(ctext,
                 "<" + contextUserPrefix(ctext, nick) + TextLine.UserName(nick, CurEventBounced) + "> "
@@ -3387,7 +3391,7 @@ namespace monochrome
         }
 
         /// <summary>
-        /// Reconnect loop. Each pass opens the stream, registers (CAP before USER, PASS, NICK) and
+        /// Reconnect loop. Each pass opens the stream, registers (CAP, PASS, USER, NICK) and
         /// pumps queued commands. A command expecting a reply that gets no input for three minutes
         /// ends the session with a timeout.
         /// </summary>
@@ -3438,6 +3442,9 @@ namespace monochrome
                             await stream.SendLine("CAP REQ :sasl");
                         }
 
+                        if (serverParams.serverPassword.Valid)
+                            await stream.SendLine("PASS " + serverParams.serverPassword.Get(), AbortToken);
+
                         {
                             var ident = serverParams.serverUser;
                             if (ident == null)
@@ -3448,9 +3455,6 @@ namespace monochrome
                                 ident = Nicks.RandomEx();
                             await stream.SendLine("USER " + ident + " asdf asdf :" + m_fullName, AbortToken);
                         }
-
-                        if (serverParams.serverPassword.Valid)
-                            await stream.SendLine("PASS " + serverParams.serverPassword.Get(), AbortToken);
 
                         await stream.SendLine("NICK " + ownNick, AbortToken);
 

@@ -81,7 +81,7 @@ namespace monochrome
                 {
                     if ((info[4] == "joined") || (info[4] == "left") || (info[4] == "quit"))
                     {
-                        return Simple(text, TextStyle.UserJoin);
+                        return Simple(text, (info[4] == "joined") ? TextStyle.UserJoin : TextStyle.UserPart);
                     }
                 }
                 // Matches exactly "* old is now known as new", seven words with info[0] = "*".
@@ -557,7 +557,7 @@ namespace monochrome
                                     var r = Convert.ToInt32(text.Substring(position + 1, 2), 16);
                                     var g = Convert.ToInt32(text.Substring(position + 3, 2), 16);
                                     var b = Convert.ToInt32(text.Substring(position + 5, 2), 16);
-                                    style.CustomColor = ColorDesc.FromARGB(r, g, b);
+                                    style.SetCustomColor(ColorDesc.FromARGB(r, g, b));
                                     delta = 1 + 3*2;
                                 }
                             }
@@ -571,11 +571,10 @@ namespace monochrome
                         {
                             delta = 1; // delete control char itself
                             int width;
-                            // Color 0 and a missing number both revert color, so white (0) can't
-                            // be picked by this path.
+                            // A missing number reverts the color.
                             int v = readMircNonsense(text, position + delta, out width);
                             delta += width;
-                            if (v > 0)
+                            if (width > 0)
                             {
                                 style.SetCustomColor(translateMircColor(v));
                                 // The background after the comma is read only to skip it; it never
@@ -596,7 +595,7 @@ namespace monochrome
                             break;
                         }
                     case 0x0f: // mIRC sendRegularCharCode
-                        style.RevertColor(defaultStyle);
+                        style = defaultStyle;
                         break;
                     case 0x02: // mIRC boldCode
                         style.Bold = !style.Bold;

@@ -186,9 +186,6 @@ namespace monochrome
 		{
 			return 0;
 		}
-		/// <summary>
-		/// Highlight is not compared, so a style and its highlighted copy are equal.
-		/// </summary>
 		public static bool Equals(TextStyle elem1, TextStyle elem2)
 		{
 			return (
@@ -197,6 +194,7 @@ namespace monochrome
 				&& elem1.TypeParam == elem2.TypeParam
 				&& elem1.Flags == elem2.Flags
 				&& elem1.UserFlags == elem2.UserFlags
+				&& elem1.Highlight == elem2.Highlight
 			);
 		}
 		public static bool operator==(TextStyle elem1, TextStyle elem2)

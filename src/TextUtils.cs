@@ -7,8 +7,8 @@ namespace monochrome
     public class TextUtils
     {
         /// <summary>
-        /// Gives each char an IRC color code cycling 2 to 13; a following digit in str would be
-        /// read as part of the color number.
+        /// Gives each char an IRC color code cycling 2 to 13, always two digits so a digit in str
+        /// stays text.
         /// </summary>
         public static string Rainbow(string str)
         {
@@ -16,7 +16,7 @@ namespace monochrome
             for (int i = 0; i < str.Length; ++i)
             {
                 ret += "\x03"; // IRC color code
-                ret += (i % 12 + 2).ToString(); // color ID
+                ret += (i % 12 + 2).ToString("00"); // color ID
                 ret += str[i];
             }
             return ret;
@@ -88,21 +88,23 @@ namespace monochrome
         }
 
         /// <summary>
-        /// Counts bytes one UTF-16 char at a time from baseOffset and returns how many chars fit
-        /// within truncationBytes; false means the rest fits whole. A surrogate pair is counted per
-        /// half, not as one char.
+        /// Counts bytes one char at a time from baseOffset and returns how many UTF-16 chars fit
+        /// within truncationBytes; false means the rest fits whole. A surrogate pair counts as one
+        /// char, so it is never split.
         /// </summary>
         public static bool FindTruncationPoint(Encoding encoding, string text, int truncationBytes, int baseOffset, out int truncatLenChars)
         {
             int currBytes = 0;
             for (int i = baseOffset; i < text.Length; ++i)
             {
-                currBytes += encoding.GetByteCount([text[i]]);
+                int n = char.IsSurrogatePair(text, i) ? 2 : 1;
+                currBytes += encoding.GetByteCount(text.ToCharArray(i, n));
                 if (currBytes > truncationBytes)
                 {
                     truncatLenChars = i - baseOffset;
                     return true;
                 }
+                i += n - 1;
             }
             truncatLenChars = 0;
             return false;

@@ -108,7 +108,7 @@ public partial class Platform
     {
         var handle = new WindowInteropHelper(wnd).Handle;
         if (handle != 0)
-            FlashWindow(handle, false);
+            FlashWindow(handle, true);
     }
 
     public static void ScrollToBottom(DependencyObject? aList)

@@ -219,6 +219,12 @@ public class ConnectionTests
             c.Type("#chan", "/kick u1 go away");
             w.WaitLine("was kicked by");
             Assert.False(c.Loop.Invoke(() => s.HaveNick("u1")));
+
+            // A generated "/MODE +b" keeps the channel even where '+' is a channel type (ngircd).
+            c.Loop.Invoke(() => c.Conn.runChannelCommand("/kickban u2", "#chan", w));
+            bob.Expect(" MODE #chan +b u2!*@*");
+            c.Type("#chan", "/unban u2!*@*");
+            bob.Expect(" MODE #chan -b u2!*@*");
         }
         finally
         {
@@ -312,6 +318,11 @@ public class ConnectionTests
         Assert.Contains("away True", c.Delegate.Calls);
         sw.WaitLine("You have been marked as being away");
         c2.ServerWindow.WaitLine("You have been marked as being away");
+        // A new message while away is sent again.
+        c.Run("/away gone hunting");
+        Wait.Until(() => c2.ServerWindow.Lines.Count(l => l.Contains("marked as being away")) == 2, "away again");
+        bob.Send("WHOIS alice_b");
+        Assert.EndsWith(":gone hunting", bob.Expect(" 301 "));
         c.Run("/away");
         c2.ServerWindow.WaitLine("You are no longer marked as being away");
 
