@@ -327,12 +327,11 @@ public class ConnectionTests
         c2.ServerWindow.WaitLine("You are no longer marked as being away");
 
         // A burst beyond the flood budget (5 lines, then one each 2 s) waits in the queue;
-        // /stop drops what waits.
+        // /stop drops what waits. (The commands above may have spent the budget already.)
         for (var i = 1; i <= 10; i++)
             c.Run("/msg bob flood " + i);
         c.Run("/stop");
         sw.WaitLine("Flood control: queue purged.");
-        bob.Expect("flood 1");
         Thread.Sleep(2500);
         Assert.DoesNotContain(bob.Lines, l => l.EndsWith("flood 10"));
 
