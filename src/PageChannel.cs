@@ -70,7 +70,7 @@ public class PageChannel : PageConversation, IChannelWindow
 
     void Status_UserPrefixChanged(string nick, string prefix)
     {
-        // Prefixes are the first sort key, so the list is sorted again.
+        // The prefix is shown in the row and may be a sort key, so the rows are built again.
         ShowUsers();
     }
 

@@ -41,7 +41,7 @@ namespace monochrome
         static string FilePath => AdditionalFilePath("Preferences.xml");
 
         /// <summary>
-        /// Throws when the file can't be read with the master password supplied so far.
+        /// Throws when the file can't be read with this password (null for a plain file).
         /// </summary>
         static XmlDocument Load(string? password)
         {

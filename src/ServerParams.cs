@@ -101,7 +101,7 @@ namespace monochrome
         public Dictionary<string, string> GetInviteHandlers()
         {
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (string line in inviteHandlers.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries))
+            foreach (string line in inviteHandlers.Split(IRCCommand.endLineCharacters, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] parts = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length == 2)
@@ -112,7 +112,7 @@ namespace monochrome
 
         public string[] GetExtraStartupCommands()
         {
-            return extraStartupCommands.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
+            return extraStartupCommands.Split(IRCCommand.endLineCharacters, StringSplitOptions.RemoveEmptyEntries);
         }
     }
 }

@@ -2,7 +2,7 @@ namespace IRCUtils;
 
 using System;
 using System.Collections.Generic;
-using System.Text;
+using System.Text.RegularExpressions;
 
 /// <summary>
 /// The user's aliases, from the "aliases" preference: one alias per line, "name=replacement";
@@ -45,33 +45,12 @@ public class AliasList
         string rest = command.Substring(nameEnd + Misc.ScanSpace(command, nameEnd));
         string[] words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
-        var res = new StringBuilder();
-        for(int i = 0; i < replacement.Length; i++)
+        string expanded = Regex.Replace(replacement, @"\$(\*|chan|[1-9])", m => m.Groups[1].Value switch
         {
-            string tail = replacement.Substring(i);
-            if(tail.StartsWith("$*"))
-            {
-                res.Append(rest);
-                i += 1;
-            }
-            else if(tail.StartsWith("$chan"))
-            {
-                res.Append(context ?? "");
-                i += 4;
-            }
-            else if(tail.Length > 1 && tail[0] == '$' && tail[1] >= '1' && tail[1] <= '9')
-            {
-                int n = tail[1] - '1';
-                res.Append(n < words.Length ? words[n] : "");
-                i += 1;
-            }
-            else
-            {
-                res.Append(replacement[i]);
-            }
-        }
-
-        string expanded = res.ToString();
+            "*" => rest,
+            "chan" => context ?? "",
+            string d => d[0] - '1' < words.Length ? words[d[0] - '1'] : "",
+        });
         if(expanded.StartsWith('/'))
         {
             return expanded;

@@ -58,13 +58,13 @@ public class IRCEvent
         }
 
         string source = "";
-        SkipSpaces(raw, ref pos);
+        pos += Misc.ScanSpace(raw, pos);
         if(pos < raw.Length && raw[pos] == ':')
         {
             source = NextWord(raw, ref pos).Substring(1);
         }
 
-        SkipSpaces(raw, ref pos);
+        pos += Misc.ScanSpace(raw, pos);
         string what = NextWord(raw, ref pos);
         if(what.Length == 0)
         {
@@ -74,7 +74,7 @@ public class IRCEvent
         var data = new List<string>();
         while(true)
         {
-            SkipSpaces(raw, ref pos);
+            pos += Misc.ScanSpace(raw, pos);
             if(pos >= raw.Length)
             {
                 break;
@@ -139,22 +139,11 @@ public class IRCEvent
         return index < Data.Length ? Data[index] : null;
     }
 
-    private static void SkipSpaces(string s, ref int pos)
-    {
-        while(pos < s.Length && s[pos] == ' ')
-        {
-            pos++;
-        }
-    }
-
     private static string NextWord(string s, ref int pos)
     {
-        int start = pos;
-        while(pos < s.Length && s[pos] != ' ')
-        {
-            pos++;
-        }
-        return s.Substring(start, pos - start);
+        string word = s.Substring(pos, Misc.ScanWord(s, pos));
+        pos += word.Length;
+        return word;
     }
 
     // "\:" is ';', "\s" a space, "\r" and "\n" the line breaks; any other escaped character

@@ -2,6 +2,7 @@ namespace IRCUtils;
 
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 public static class Misc
 {
@@ -37,37 +38,7 @@ public static class Misc
     /// </summary>
     public static bool WildCardTest(string mask, string s)
     {
-        int m = 0, i = 0;
-        // Where the last * was met, and the position in s it currently covers up to.
-        int starM = -1, starI = 0;
-        while(i < s.Length)
-        {
-            if(m < mask.Length && (mask[m] == '?' || char.ToLowerInvariant(mask[m]) == char.ToLowerInvariant(s[i])))
-            {
-                m++;
-                i++;
-            }
-            else if(m < mask.Length && mask[m] == '*')
-            {
-                starM = m++;
-                starI = i;
-            }
-            else if(starM >= 0)
-            {
-                // Let the last * take one more character and retry from there.
-                m = starM + 1;
-                i = ++starI;
-            }
-            else
-            {
-                return false;
-            }
-        }
-        while(m < mask.Length && mask[m] == '*')
-        {
-            m++;
-        }
-        return m == mask.Length;
+        return Regex.IsMatch(s, monochrome.BSFilter.WildcardToRegex(mask), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
 
     /// <summary>

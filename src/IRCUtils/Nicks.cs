@@ -4,8 +4,8 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Nick and channel names under the rfc1459 case mapping: besides A-Z, the characters []\~ are
-/// the upper case of {}|^.
+/// Nick and channel names under the rfc1459 case mapping: besides A-Z, the characters []\^ are
+/// the upper case of {}|~.
 /// </summary>
 public static class Nicks
 {
@@ -24,12 +24,12 @@ public static class Nicks
 
     public static IEqualityComparer<string> Comparer { get; } = new NickComparer();
 
-    public static new bool Equals(string a, string b)
+    public static bool Equals(string a, string b)
     {
         return Comparer.Equals(a, b);
     }
 
-    internal static string ToLower(string s)
+    private static string ToLower(string s)
     {
         var chars = s.ToCharArray();
         for(int i = 0; i < chars.Length; i++)

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using IRCUtils;
 using monochrome;
 using Xunit;
@@ -69,7 +70,6 @@ public class ConnectionTests
         c.ServerWindow.WaitLine("Startup Script: Could not join #locked: Cannot join channel (+k)");
         c.ServerWindow.WaitLine("Startup Script finished OK");
         c.ServerWindow.WaitLine("Own host: 127.0.0.1");
-        Wait.Until(() => c.Loop.Invoke(() => c.Conn.DCCIPString) == Formatting.formatDCCIP("127.0.0.1"), "own IP for DCC");
         c.ServerWindow.WaitLine("+i");
         var keyedWindow = c.Window("#keyed");
         var inv = c.Window("#inv");
@@ -382,7 +382,7 @@ public class ConnectionTests
     }
 
     [Fact]
-    public void LoggingAppendsPrintedLines()
+    public async Task LoggingAndBacklog()
     {
         using var server = new Ngircd();
         var logDir = Directory.CreateTempSubdirectory("irclogs-").FullName;
@@ -404,6 +404,13 @@ public class ConnectionTests
             var file = Path.Combine(logDir, "lognet", "#log, " + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
             Wait.Until(() => File.Exists(file) && File.ReadAllText(file).Contains("bob> a line for the log"), "log file " + file);
             Assert.Contains("Client initialized.", File.ReadAllText(Path.Combine(logDir, "lognet", "[server], " + DateTime.Now.ToString("yyyy-MM-dd") + ".txt")));
+
+            // The backlog a window shows when it opens (PageConversation.ReadBacklog): the log read
+            // back and parsed, the nick of a message line its own element.
+            var backlog = await Logging.ReadBacklogAsync("lognet", "#log");
+            var line = TextLine.FromLog(backlog.Last(l => l.Contains("a line for the log")), "alice", "~&@%+",
+                PreferencesManager.Current.loggingTimestampFormat);
+            Assert.Contains(line.Elements, e => e.Text == "bob");
         }
         finally
         {

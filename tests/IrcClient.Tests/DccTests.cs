@@ -257,8 +257,19 @@ sealed class DccNet : IDisposable
             p.xferPortRange = $"{port}-{port + 9}";
             change?.Invoke(ref p);
         });
-        A = new DccClient(server.Port, "dcca");
-        B = new DccClient(server.Port, "dccb");
+        try
+        {
+            A = new DccClient(server.Port, "dcca");
+            B = new DccClient(server.Port, "dccb");
+        }
+        catch
+        {
+            // No Dispose follows a throwing constructor: stop the server and its folders here.
+            A?.Dispose();
+            server.Dispose();
+            Directory.Delete(Dir, true);
+            throw;
+        }
     }
 
     /// <summary>A sends the data as a file of that name to B; returns both pages once B has the offer.</summary>

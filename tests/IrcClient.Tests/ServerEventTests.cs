@@ -52,9 +52,9 @@ sealed class HighlightDelegate : RecordingDelegate, IServerConnectionDelegate
     public readonly ConcurrentQueue<string> Highlighted = new();
 
     IChannelWindow IServerConnectionDelegate.NewChannelWindow(string channel, ChannelStatus status)
-        => new Window(channel, status, Highlighted);
+        => new HighlightWindow(channel, status, Highlighted);
 
-    sealed class Window(string name, ChannelStatus status, ConcurrentQueue<string> highlighted)
+    sealed class HighlightWindow(string name, ChannelStatus status, ConcurrentQueue<string> highlighted)
         : RecordingWindow(name, status), IChannelWindow
     {
         void IMessageWindow.PrintOutputV2(TextLine line)
