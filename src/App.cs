@@ -14,7 +14,9 @@ public class App : Application
     public static void Main()
     {
         var app = new App();
-        Window first = PreferencesManager.SupplyMasterPassword("") ? new MainWindow() : new MasterPasswordPrompt();
-        app.Run(first);
+        // The first window is built once the dispatcher runs, so that the connections it starts
+        // capture the dispatcher's SynchronizationContext and continue on the UI thread.
+        app.Startup += (_, _) => (PreferencesManager.SupplyMasterPassword("") ? new MainWindow() : (Window)new MasterPasswordPrompt()).Show();
+        app.Run();
     }
 }

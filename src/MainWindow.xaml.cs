@@ -126,8 +126,6 @@ public partial class MainWindow : Window
         return result;
     }
 
-    public List<IPage> AllPages => Flatten().ConvertAll(elem => elem.Content);
-
     /// <summary>
     /// With no known parent the page goes to the top level. The first page added is shown.
     /// </summary>
@@ -156,14 +154,15 @@ public partial class MainWindow : Window
         foreach (var child in new List<WindowTreeElem>(elem.Items))
             ClosePage(child.Content);
 
-        bool wasCurrent = elem == m_current;
-        if (wasCurrent)
-            ShowElem(null);
+        // The successor is shown while the element is still in the tree: removing a selected
+        // element lets the tree select, and so show, another page by itself.
         var siblings = Siblings(elem);
         int index = siblings.IndexOf(elem);
+        if (elem == m_current)
+            SwitchToElem(index + 1 < siblings.Count ? siblings[index + 1] : index > 0 ? siblings[index - 1] : elem.Parent);
+        if (elem == m_current)
+            ShowElem(null);
         siblings.Remove(elem);
-        if (wasCurrent)
-            SwitchToElem(siblings.Count > 0 ? siblings[Math.Min(index, siblings.Count - 1)] : elem.Parent);
 
         if (elem.Content == m_log)
             m_log = null;

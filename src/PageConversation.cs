@@ -272,6 +272,8 @@ namespace monochrome {
                         if (OnInput(cmd)) {
                             m_inputHistory.Add(cmd);
                             textBox.Clear();
+                            // A command that switched pages saved its own text for restoring.
+                            m_restoreInput = null;
                             mainWindow?.OnOwnActivity(); // clear all flashing state
                             // Output produced by the command is shown at once instead of waiting
                             // for the 50 ms flush.
