@@ -113,8 +113,10 @@ public class DccTests
         var (send, recv) = net.Offer("gone.bin", Data(1000));
         // The sender's page is closed before the offer is taken: nobody listens any more.
         net.A.Loop.Invoke(() => send.Send!.Dispose());
-        // Lets the listener stop: that was posted to A's thread by Dispose.
-        net.A.Loop.Invoke(() => { });
+        // The listener stops a moment later, once the cancelled wait is back on A's thread.
+        var port = send.Send!.Description.Port;
+        Wait.Until(() => !System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties()
+            .GetActiveTcpListeners().Any(l => l.Port == port), "the listener to stop");
         net.B.Loop.Invoke(() => recv.Accept(Path.Combine(net.Dir, "gone.bin")));
         Assert.IsAssignableFrom<System.Net.Sockets.SocketException>(recv.WaitResult(0));
         Assert.Empty(send.Results);
