@@ -386,7 +386,7 @@ public sealed class ChannelStatus : INotifyPropertyChanged {
 			var existingmode = false;
 
 			// Every existing entry with the same letter and opposite sign is removed; "-k" after
-			// "+k" clears it.
+			// "+k" clears it. One with the same sign takes the new parameter, e.g. "+l 20".
 			var node = chModes.First;
 			while (node != null) {
 				var next = node.Next;
@@ -394,6 +394,8 @@ public sealed class ChannelStatus : INotifyPropertyChanged {
 					existingmode = true;
 					if (m.sign != node.Value.sign) {
 						chModes.Remove(node);
+					} else {
+						node.Value = m;
 					}
 				}
 				node = next;

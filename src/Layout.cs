@@ -88,7 +88,12 @@ namespace monochrome
             rootNode.AppendChild(elem);
          }
 
-         doc.Save(FilePath());
+         // An unwritable file loses this commit only; the values stay for the next one.
+         try
+         {
+            doc.Save(FilePath());
+         }
+         catch { }
       }
 
       static async void CommitTrigger()

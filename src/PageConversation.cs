@@ -890,9 +890,6 @@ namespace monochrome {
             // save this, so when we return, scroll position matches elements
             m_scrollInSync = false;
 
-            CurrentView?.Loaded -= CurrentView_Loaded;
-            CurrentView?.Unloaded -= CurrentView_Unloaded;
-
             // disconnect all stuff that references our ui elements 
             var I = ElemInput;
             if (I != null) {
@@ -989,6 +986,8 @@ namespace monochrome {
             // view.
             m_restoreInput = ElemInput?.Text;
             m_currentViewLoaded = false;
+            CurrentView?.Loaded -= CurrentView_Loaded;
+            CurrentView?.Unloaded -= CurrentView_Unloaded;
             // Handlers are detached here before CurrentView is cleared, because ElemInput and
             // ElemContent are reached through CurrentView and would return null afterwards.
             OnViewUnloaded();

@@ -91,8 +91,12 @@ namespace monochrome
                     return Simple(text, TextStyle.NickChange);
                 }
                 // Re-split into three parts so the action text keeps its own spaces; a "* "
-                // message with no further space leaves info shorter than three.
+                // message with no further space stays a plain gray line.
                 info = message.Split(" ", 3);
+                if (info.Length < 3)
+                {
+                    return Simple(text, TextStyle.Gray);
+                }
                 var user = info[1];
                 var actionText = info[2];
                 return 
@@ -105,9 +109,9 @@ namespace monochrome
             {
                 // notice
                 var info = message.Split(" ", 2);
-                // Needs at least one character between the dashes, so "--" or "-x" stays a plain
-                // gray line.
-                if ((info[0].Length > 2) && info[0].EndsWith("-"))
+                // Needs at least one character between the dashes and a space after them, so "--",
+                // "-x" or a bare "-bob-" stays a plain gray line.
+                if ((info.Length == 2) && (info[0].Length > 2) && info[0].EndsWith("-"))
                 {
                     // Strips the surrounding dashes before separating mode prefixes, so "-@bob-"
                     // becomes prefix "@" and nick "bob".
@@ -126,9 +130,9 @@ namespace monochrome
             {
                 // regular message
                 var info = message.Split(" ", 2);
-                // Same shape as the notice case but with angle brackets, e.g. "<+alice>" gives
+                // Same shape as the notice case but with angle brackets, e.g. "<+alice> hi" gives
                 // prefix "+" and nick "alice".
-                if ((info[0].Length > 2) && info[0].EndsWith(">"))
+                if ((info.Length == 2) && (info[0].Length > 2) && info[0].EndsWith(">"))
                 {
                     var prefixedUser = getNickPrefixes(info[0][1..(info[0].Length - 1)], prefixes);
                     return

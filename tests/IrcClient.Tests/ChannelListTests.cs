@@ -60,4 +60,18 @@ public class ChannelListTests
         Assert.Equal(["bob +"], changes);
         Assert.Equal("zed bob alice", Order(c, s, new NickSortCriteria(), new()));
     }
+
+    // A new limit or key replaces the one that is set.
+    [Fact]
+    public void ModeChangeReplacesTheChannelLimit()
+    {
+        var (c, s) = Channel("@zed");
+        using var _ = c;
+        Assert.Equal("+ntl 20", c.Loop.Invoke(() =>
+        {
+            s.ChannelMode = "+ntl 10";
+            s.HandleMode(new IRCEvent("zed!z@h", "MODE", ["#c", "+l", "20"]), c.Conn.InstanceData.ModeSpecs);
+            return s.ChannelMode;
+        }));
+    }
 }

@@ -435,4 +435,21 @@ public class ConnectionTests
         Assert.Contains(" 311 bob alice identuser ", bob.Expect(" 311 "));
         TestPrefs.Set();
     }
+
+    // Two lines in one packet: the second ReadLine takes the buffered line, with no network read.
+    [Fact]
+    public async Task SecondBufferedLineIsReadWithoutWaiting()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var text = new NetStreamText(Encoding.UTF8);
+        var open = text.Open(new NetStreamArg { remoteHost = "127.0.0.1", remotePort = ((IPEndPoint)listener.LocalEndpoint).Port }, CancellationToken.None);
+        using var server = listener.AcceptTcpClient();
+        listener.Stop();
+        await open;
+        server.GetStream().Write("one\r\ntwo\r\n"u8);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        Assert.Equal("one", await text.ReadLine(timeout.Token));
+        Assert.Equal("two", await text.ReadLine(timeout.Token));
+    }
 }

@@ -32,6 +32,7 @@ public class PreferencesTests
         p.defaultQuitMessages = "bye\nsee you";
         p.useLogging = true;
         p.lineCountLimit = 42;
+        p.hideVersion = true;
         p.colorText = ColorDesc.FromInt(unchecked((int)0xFF123456));
         PreferencesData? notified = null;
         Action<PreferencesData> onNotify = n => notified = n;
@@ -42,6 +43,7 @@ public class PreferencesTests
         Assert.True(notified == p);
         Assert.True(PreferencesManager.SupplyMasterPassword(""));  // drops what was read before
         Assert.True(PreferencesManager.Current == p);
+        Assert.True(PreferencesManager.Current.hideVersion);
     }
 
     static ServerParams Preset(bool autoConnect, params string[] nicks) => new()

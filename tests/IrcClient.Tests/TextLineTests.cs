@@ -42,4 +42,16 @@ public class TextLineTests
     {
         Assert.Equal(type, TextLine.FromLog(line, "me", "@+", "HH:mm").Elements.Single().Style.Type);
     }
+
+    // An action, notice or message line with nothing after the nick stays a plain gray line.
+    [Theory]
+    [InlineData("12:00 * bob")]
+    [InlineData("12:00 -bob-")]
+    [InlineData("12:00 <bob>")]
+    public void BacklogLineWithoutTextStaysPlain(string line)
+    {
+        TextLineElem e = TextLine.FromLog(line, "me", "@+", "HH:mm").Elements.Single();
+        Assert.Equal(line, e.Text);
+        Assert.Equal(TextStyleType.Gray, e.Style.Type);
+    }
 }
