@@ -95,9 +95,8 @@ namespace monochrome
       public async Task ReadLinesLoop(Action<string> recv, CancellationToken token, int numRead = -1)
       {
          // Lines already in the buffer are handed on before the network is read again.
-         int readRequested = numRead;
-         ProcessIncoming(recv, token, ref readRequested);
-         while (readRequested != 0)
+         ProcessIncoming(recv, token, ref numRead);
+         for (int readRequested = numRead; readRequested != 0; )
          {
             token.ThrowIfCancellationRequested();
             try
