@@ -138,26 +138,26 @@ public class AutoCompleteHandler {
 		}
 
 		string orig = data.Substring(pos, len);
-		string niu = autoComplete.Next(orig, reverse);
-		if (niu != null) {
+		string completion = autoComplete.Next(orig, reverse);
+		if (completion != null) {
 			// Add a ': ' after the nick if we are at the start of
 			// the line, user nicks ending in a colon are often
 			// used.
 
 			string suffix = (pos == 0 &&
-			         !Nicks.IsChannel(niu, Source.GetACChanTypes()))
+			         !Nicks.IsChannel(completion, Source.GetACChanTypes()))
 				? ": " : "";
-			string middle = data.Substring(0, pos) + niu + suffix;
+			string middle = data.Substring(0, pos) + completion + suffix;
 			// Recorded so the next completion knows where the inserted text ends and what trails
 			// it.
 			autoCompleteOffsetEnd = middle.Length;
-			string niu2 = middle + end2;
+			string newText = middle + end2;
 			try {
 				// Set while writing the text so OnTextChanging does not reset the cycle this
 				// change belongs to.
 				this.m_ownUpdate = true;
 				EditBox.SetText(
-					niu2, autoCompleteOffsetEnd);
+					newText, autoCompleteOffsetEnd);
 			} finally {
 				this.m_ownUpdate = false;
 			}

@@ -221,22 +221,22 @@ public sealed class ChannelStatus : INotifyPropertyChanged {
 		var list = NewStatusMap();
 		if (namesWithPrefixes != null) {
 			var modeMap = this.PrefixList;
-			foreach (var it0n in namesWithPrefixes) {
-				var it2nick = Nicks.Undecorate(it0n, modeMap);
-				var it2status = Nicks.ExtractStatus(it0n, modeMap);
+			foreach (var nameWithPrefix in namesWithPrefixes) {
+				var nick = Nicks.Undecorate(nameWithPrefix, modeMap);
+				var status = Nicks.ExtractStatus(nameWithPrefix, modeMap);
 				ChannelStatusRecord record;
 				// Existing records are reused so activity times survive a name list refresh; only
 				// the prefix is replaced.
-				if (!m_statusByNick.TryGetValue(it2nick,
+				if (!m_statusByNick.TryGetValue(nick,
 							out record))
 				{
 					record = new ChannelStatusRecord("");
 				}
-				record.Prefix = it2status;
+				record.Prefix = status;
 				try {
 					// A duplicate nick in the list throws; the exception is swallowed and the
 					// first entry kept.
-					list.Add(it2nick, record);
+					list.Add(nick, record);
 				} catch {
 				}
 			}
@@ -352,7 +352,7 @@ public sealed class ChannelStatus : INotifyPropertyChanged {
 	HandleMode(IRCEvent ev, ServerModeSpecs modeSpecs)
 	{
 		// parse modes
-		var giveVoice = Modes.Parse(ev, modeSpecs);
+		var modeChanges = Modes.Parse(ev, modeSpecs);
 
 		LinkedList<Modes.Mode> chModes;
 		try {
@@ -365,7 +365,7 @@ public sealed class ChannelStatus : INotifyPropertyChanged {
 		}
 
 		bool chanModeChanged = false;
-		foreach (var m in giveVoice) {
+		foreach (var m in modeChanges) {
 			char userPrefix;
 			// Modes that map to a user prefix change that nick's status and never the channel mode
 			// string; they must carry a nick, else ArgumentException.

@@ -90,13 +90,13 @@ namespace monochrome
 
       public void Process(ref PasswordRecord value, string name)
       {
-         var nick = value.Get();
-         if(nick == "")
+         var password = value.Get();
+         if(password == "")
             return;
 
          if (PreferencesManager.Current.encryptPasswords)
          {
-            var encrypted = PasswordOps.Store(nick);
+            var encrypted = PasswordOps.Store(password);
             if (encrypted != null)
             {
                WriteEntry(name + "Secure", encrypted);
@@ -104,7 +104,7 @@ namespace monochrome
             }
          }
 
-         WriteEntry(name, nick);
+         WriteEntry(name, password);
       }
    }
 

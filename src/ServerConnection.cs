@@ -734,7 +734,7 @@ namespace monochrome
                     }
                     else if (al is IRCCommand)
                     {
-                        addCommand((IRCCommand)al);
+                        addCommand(al);
                         return true;
                     }
                 }
@@ -933,18 +933,16 @@ namespace monochrome
             Action<object, string> callback = (pathObj, fileName) => {
                 try
                 {
-                    var desc_params = DCCMode.Send;
-                    var desc_fn = preprocessDCCFilename(fileName);
-                    var desc_origin = "";
+                    var dccFileName = preprocessDCCFilename(fileName);
                     foreach (var target in targets)
                     {
-                        var desc = new DCCDescription(target, desc_fn, (ushort)0, desc_params, desc_origin);
+                        var desc = new DCCDescription(target, dccFileName, 0, DCCMode.Send, "");
                         m_delegate.BeginDCCSend(pathObj, desc);
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    printOutputHere(contextWindow, "Could not initiate DCC SEND: " + ex2.Message);
+                    printOutputHere(contextWindow, "Could not initiate DCC SEND: " + ex.Message);
                 }
             };
             m_delegate.OpenFileForDCCSend(callback, contextWindow);
@@ -1039,11 +1037,11 @@ namespace monochrome
             {
                 int pos = 0;
                 pos += Misc.ScanWord(command, pos);
-                var sec = command.Substring(0, pos).ToUpperInvariant();
+                var word = command.Substring(0, pos).ToUpperInvariant();
                 pos += Misc.ScanSpace(command, pos);
                 var param = command.Substring(pos);
 
-                if (sec == "/KICKBAN")
+                if (word == "/KICKBAN")
                 {
                     var kickparts = param.Split(new char[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
                     if (kickparts.Length > 0)
@@ -1057,9 +1055,9 @@ namespace monochrome
                         runContextCommand(channelName, "/MODE " + channelName + " +b " + grabBanMask(n), context);
                     }
                 }
-                else if (sec == "/BANLIST")
+                else if (word == "/BANLIST")
                     beginShowList(channelName, 'b');
-                else if (sec == "/EXEMPTIONLIST")
+                else if (word == "/EXEMPTIONLIST")
                     beginShowList(channelName, 'e');
                 else
                     runContextCommandAliasable(channelName, command, context);
@@ -1391,9 +1389,9 @@ namespace monochrome
                     }
                     else if (word == "/OP" || word == "/DEOP" || word == "/VOICE" || word == "/DEVOICE")
                     {
-                        var nicks = param.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        var args = param.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         // The first token is the channel, so at least one nick must follow it.
-                        if (nicks.Length < 2)
+                        if (args.Length < 2)
                         {
                             printOutputHere(contextWindow, "Usage: " + word + " [#channel] user [user ..]");
                             return;
@@ -1424,12 +1422,12 @@ namespace monochrome
                             throw new System.ArgumentException();
                         // Each nick becomes its own mode entry. addModeCommands then packs them
                         // into as few MODE lines as the server allows.
-                        var ctx = nicks[0];
+                        var channel = args[0];
                         var basemode = (doAdd ? "+" : "-") + mode;
                         var modeargs = new LinkedList<string>();
-                        for (int i = 1; i < nicks.Length; ++i)
-                            modeargs.AddLast(basemode + " " + nicks[i]);
-                        addModeCommands(ctx, modeargs, contextWindow);
+                        for (int i = 1; i < args.Length; ++i)
+                            modeargs.AddLast(basemode + " " + args[i]);
+                        addModeCommands(channel, modeargs, contextWindow);
                     }
                     else if (word == "/DNS")
                     {
@@ -1481,7 +1479,7 @@ namespace monochrome
             var output = "";
             var outputChanged = false;
             const string nl = "\r\n";
-            var prefix = half ? "halfignored" : "ignored";
+            var ignoredWord = half ? "halfignored" : "ignored";
             if (add)
             {
                 foreach (var existing in inputList)
@@ -1490,12 +1488,12 @@ namespace monochrome
                 {
                     if (_updateIgnoreHaveItem(inputList, target))
                     {
-                        printOutputHere(contextWindow, target + " already " + prefix + "!");
+                        printOutputHere(contextWindow, target + " already " + ignoredWord + "!");
                         continue;
                     }
                     output += target + nl;
                     outputChanged = true;
-                    printOutputHere(contextWindow, target + " " + prefix + ".");
+                    printOutputHere(contextWindow, target + " " + ignoredWord + ".");
                 }
             }
             else // remove
@@ -1508,7 +1506,7 @@ namespace monochrome
                         continue;
                     }
                     outputChanged = true;
-                    printOutputHere(contextWindow, old + " un" + prefix + ".");
+                    printOutputHere(contextWindow, old + " un" + ignoredWord + ".");
                 }
             }
             if (outputChanged)
@@ -1621,28 +1619,27 @@ namespace monochrome
         private void handleEventNotice(string source, string target, string content)
         {
             var nick = Nicks.Extract(source);
-            var dest = target;
             string context = "";
 
             var actuallySent = false;
             if (nick == "")
                 context = "";
-            else if (IRCUtils.Nicks.Equals(dest, ownNick))
+            else if (IRCUtils.Nicks.Equals(target, ownNick))
                 context = nick;
             else if (IRCUtils.Nicks.Equals(nick, ownNick))
             {
-                context = dest;
+                context = target;
                 actuallySent = true;
             }
             else
             {
-                context = dest;
+                context = target;
                 onChannelActivity(context, nick);
             }
 
             TextLine line;
             if (actuallySent)
-                line = ">" + TextLine.UserName(dest, false) + "< " + TextLine.FromIRC(content);
+                line = ">" + TextLine.UserName(target, false) + "< " + TextLine.FromIRC(content);
             else
             {
                 line = TextLine.FromIRC(content);
@@ -1735,11 +1732,11 @@ namespace monochrome
         /// </summary>
         private bool DCCTryInitiateResume(DCCDescription desc)
         {
-            foreach (var _recv in m_activeDCCReceives)
+            foreach (var receive in m_activeDCCReceives)
             {
-                if (DCCDescription.Match(desc, _recv.Description))
+                if (DCCDescription.Match(desc, receive.Description))
                 {
-                    if (_recv.TryInitiateResume(desc))
+                    if (receive.TryInitiateResume(desc))
                         return true;
                 }
             }
@@ -1779,16 +1776,14 @@ namespace monochrome
                 var fileName = commandParts[1];
                 var port = Convert.ToUInt16(commandParts[2]);
                 var offset = Convert.ToUInt64(commandParts[3]);
-                var fromNick = Nicks.Extract(source);
-                DCCResumeRequested(fromNick, fileName, port, offset);
+                DCCResumeRequested(nick, fileName, port, offset);
             }
             else if (what == "ACCEPT")
             {
                 var fileName = commandParts[1];
                 var port = Convert.ToUInt16(commandParts[2]);
                 var offset = Convert.ToUInt64(commandParts[3]);
-                var fromNick = Nicks.Extract(source);
-                DCCResumeAccepted(fromNick, fileName, port, offset);
+                DCCResumeAccepted(nick, fileName, port, offset);
             }
         }
 
@@ -1978,18 +1973,16 @@ namespace monochrome
             if (source == null)
                 return false;
 
-            var p = Prefs;
-            var j = p.getHalfIgnoreList();
             var contextIsChannel = false;
             if (context != null)
                 contextIsChannel = InstanceData.IsChannelName(context);
-            foreach (var i in j)
+            foreach (var entry in Prefs.getHalfIgnoreList())
             {
-                if (InstanceData.IsChannelName(i))
+                if (InstanceData.IsChannelName(entry))
                 {
                     if (context == null || !contextIsChannel)
                         continue;
-                    var match = i.Split('@');
+                    var match = entry.Split('@');
                     switch (match.Length)
                     {
                         case 1:
@@ -2003,7 +1996,7 @@ namespace monochrome
                             return true;
                     }
                 }
-                else if (Nicks.MaskTest(i, source))
+                else if (Nicks.MaskTest(entry, source))
                     return true;
             }
             return false;
@@ -2100,9 +2093,7 @@ namespace monochrome
             ChannelStatus ch;
             if (m_channelStatus.TryGetValue(context, out ch))
             {
-                var p = ch.PrefixOfNick(nick);
-                p = InstanceData.ModeSpecs.Prefixes.SimplifyPrefix(p);
-                return p;
+                return InstanceData.ModeSpecs.Prefixes.SimplifyPrefix(ch.PrefixOfNick(nick));
             }
             return "";
         }
@@ -2114,26 +2105,25 @@ namespace monochrome
 
         private void handleEventMessage(string source, string target, string content)
         {
-            string ctext;
-            var dest = target;
+            string context;
             var nick = Nicks.Extract(source);
 
             if (IRCUtils.Nicks.Equals(target, ownNick))
-                ctext = nick;
+                context = nick;
             else
-                ctext = dest;
+                context = target;
 
-            openQuery(ctext, false);
+            openQuery(context, false);
 
             var isTrigger = false;
-            if (InstanceData.IsChannelName(ctext))
+            if (InstanceData.IsChannelName(context))
             {
-                onChannelActivity(ctext, nick);
+                onChannelActivity(context, nick);
                 if (!CurEventBounced)
-                    isTrigger = IsTrigger(content) && !testHalfIgnore(ctext);
+                    isTrigger = IsTrigger(content) && !testHalfIgnore(context);
             }
-            printContextOutput(ctext,
-                "<" + contextUserPrefix(ctext, nick) + TextLine.UserName(nick, CurEventBounced) + "> "
+            printContextOutput(context,
+                "<" + contextUserPrefix(context, nick) + TextLine.UserName(nick, CurEventBounced) + "> "
                 + TextLine.FromIRC(content),
                 isTrigger);
         }
@@ -2176,7 +2166,7 @@ namespace monochrome
         // IRC event handler
         private void processReceivedEvent(IRCEvent eventData)
         {
-            __processReceiventEvent_synced(eventData);
+            __processReceivedEvent_synced(eventData);
         }
 
         private void handleWhois(uint code, IRCEvent ev)
@@ -2308,8 +2298,7 @@ namespace monochrome
 
         public string PreprocessNick(string nick)
         {
-            nick = PretruncateNick(nick);
-            return nick;
+            return PretruncateNick(nick);
         }
 
         public string ChanTypes
@@ -2344,7 +2333,7 @@ namespace monochrome
         /// Saves and restores CurEvent because bounced events are processed while another event is
         /// in progress. Formatting and half-ignore checks must see the innermost event.
         /// </summary>
-        private void __processReceiventEvent_synced(IRCEvent eventData)
+        private void __processReceivedEvent_synced(IRCEvent eventData)
         {
             var prevEvent = CurEvent;
             try
@@ -2887,14 +2876,13 @@ namespace monochrome
             string nick = Nicks.Extract(context);
             if (IRCWindows.ContainsKey(nick))
                 printContextOutput(nick, activity);
-            foreach (var i in IRCWindows.Keys)
+            foreach (var name in IRCWindows.Keys)
             {
-                var s = IRCWindows[i] as IChannelWindow;
+                var s = IRCWindows[name] as IChannelWindow;
                 if (s != null)
                 {
-                    var windownick = i;
-                    if (ChannelStatus(windownick).HaveNick(nick))
-                        printContextOutput(windownick, activity);
+                    if (ChannelStatus(name).HaveNick(nick))
+                        printContextOutput(name, activity);
                 }
             }
         }
@@ -2919,8 +2907,8 @@ namespace monochrome
                 IRCWindows.Remove(oldNick);
                 IRCWindows.Add(newNick, wnd);
             }
-            foreach (var wnd0 in IRCWindows.Values)
-                wnd0.HandleNickChange(oldNick, newNick, targetNickWindowAlreadyExists);
+            foreach (var window in IRCWindows.Values)
+                window.HandleNickChange(oldNick, newNick, targetNickWindowAlreadyExists);
 
             if (IRCUtils.Nicks.Equals(oldNick, ownNick))
             {
@@ -2937,11 +2925,11 @@ namespace monochrome
         {
             ChannelStatus(channel).RemoveNick(nick);
 
-            var isB = IRCUtils.Nicks.Equals(nick, ownNick);
+            var isSelf = IRCUtils.Nicks.Equals(nick, ownNick);
             var wi = FindWindow(channel) as IChannelWindow;
             if (wi != null)
-                wi.UserParted(nick, isB);
-            if (isB)
+                wi.UserParted(nick, isSelf);
+            if (isSelf)
             {
                 var users = ChannelStatus(channel).UserNicks;
                 ChannelStatus(channel).Unsubscribe();
@@ -2994,11 +2982,11 @@ namespace monochrome
             var nick = Nicks.Extract(user);
             var wasVisible = isUserVisible(nick);
             ChannelStatus(channel).AddNick(nick, "");
-            var isB = IRCUtils.Nicks.Equals(nick, ownNick);
+            var isSelf = IRCUtils.Nicks.Equals(nick, ownNick);
             if (!IsClosing)
-                (FindWindow(channel) as IChannelWindow ?? OpenChannel(channel)).UserJoined(user, isB);
+                (FindWindow(channel) as IChannelWindow ?? OpenChannel(channel)).UserJoined(user, isSelf);
 
-            if (isB && !IsClosing)
+            if (isSelf && !IsClosing)
             {
                 // Initial channel mode
                 addCommand(new IRCCommand("MODE", channel));
@@ -3020,9 +3008,9 @@ namespace monochrome
             // check for channel user windows that are now logged in
             foreach (var s in userSpecList)
             {
-                var tess = Nicks.Undecorate(s, InstanceData.ModeSpecs.Prefixes.PrefixList);
-                if (IRCWindows.ContainsKey(tess) && !isUserVisible(tess))
-                    printContextOutput(tess, Formatting.formatMiscAction(tess, "is online: seen on " + InstanceData.NameListChannel, null, TextStyle.UserJoin));
+                var nick = Nicks.Undecorate(s, InstanceData.ModeSpecs.Prefixes.PrefixList);
+                if (IRCWindows.ContainsKey(nick) && !isUserVisible(nick))
+                    printContextOutput(nick, Formatting.formatMiscAction(nick, "is online: seen on " + InstanceData.NameListChannel, null, TextStyle.UserJoin));
             }
 
             ChannelStatus(channel).SetNameList(userSpecList);
@@ -3123,8 +3111,7 @@ namespace monochrome
 
         private string TryNextNick()
         {
-            var curNick = _TryNextNick();
-            return PreprocessNick(curNick);
+            return PreprocessNick(_TryNextNick());
         }
 
         /// <summary>
@@ -3251,8 +3238,7 @@ namespace monochrome
             {
                 while (!IsClosing)
                 {
-                    var comX = await pollCommand(TimeSpan.FromSeconds(10));
-                    var command = comX as IRCCommand;
+                    var command = await pollCommand(TimeSpan.FromSeconds(10)) as IRCCommand;
                     if (command != null)
                     {
                         if (command.command == "JOIN" && command.parameters?.Length == 1)
@@ -3273,8 +3259,7 @@ namespace monochrome
                         else if (command.command == "MODE" && command.parameters?.Length == 1)
                         {
                             var chan = command.parameters[0];
-                            var res = new IRCEvent(serverParams.hostName, "324", new string[] { ownNick, chan, "+" });
-                            this.processReceivedEvent(res);
+                            this.processReceivedEvent(new IRCEvent(serverParams.hostName, "324", new string[] { ownNick, chan, "+" }));
                         }
                         else if (command.command == "MODE" && command.parameters?.Length == 2)
                         {
@@ -3551,17 +3536,16 @@ namespace monochrome
                         // Waits for the reconnect delay while still reading the queue. A
                         // ReconnectRequest restarts the wait with its own delay; other queued
                         // items are dropped.
-                        for (var progress = DateTime.UtcNow; DateTime.UtcNow - progress < delay; )
+                        for (var waitStart = DateTime.UtcNow; DateTime.UtcNow - waitStart < delay; )
                         {
                             if (IsClosing)
                                 return;
 
-                            var requestX = await pollCommand(TimeSpan.FromSeconds(1));
-                            var request = requestX as ReconnectRequest;
+                            var request = await pollCommand(TimeSpan.FromSeconds(1)) as ReconnectRequest;
                             if (request != null)
                             {
                                 delay = request.Delay;
-                                progress = DateTime.UtcNow;
+                                waitStart = DateTime.UtcNow;
                                 printOutput_threadSafe(reconnectMessage(delay));
                             }
                         }
@@ -3910,9 +3894,9 @@ namespace monochrome
                 printOutput_threadSafe(script.Tag.ToString() + " finished OK");
             if (script.Tag is StartupScriptTag)
                 StartupScriptDone();
-            var jScript = script.Tag as ManualJoinScriptTag;
-            if (jScript != null)
-                switchToWindow(jScript.Channel);
+            var joinTag = script.Tag as ManualJoinScriptTag;
+            if (joinTag != null)
+                switchToWindow(joinTag.Channel);
         }
 
         private class UnknownWINCommand : InvalidIRCCommand
@@ -4008,11 +3992,11 @@ namespace monochrome
 
         private bool DCCResumeAccepted(string nick, string fileName, ushort port, ulong resumeOffset)
         {
-            foreach (var _recv in m_activeDCCReceives)
+            foreach (var receive in m_activeDCCReceives)
             {
-                if (DCCMatch(_recv.Description, nick, fileName, port))
+                if (DCCMatch(receive.Description, nick, fileName, port))
                 {
-                    if (_recv.ResumeAccepted(resumeOffset))
+                    if (receive.ResumeAccepted(resumeOffset))
                     {
                         return true;
                     }
@@ -4023,12 +4007,12 @@ namespace monochrome
 
         private bool DCCResumeRequested(string nick, string fileName, ushort port, ulong resumeOffset)
         {
-            foreach (var _send in m_activeDCCSends)
+            foreach (var send in m_activeDCCSends)
             {
-                var desc = _send.Description;
+                var desc = send.Description;
                 if (DCCMatch(desc, nick, fileName, port))
                 {
-                    if (_send.TryResume(resumeOffset))
+                    if (send.TryResume(resumeOffset))
                     {
                        addCommand(Commands.CTCP(nick, "DCC", "ACCEPT "
                             + Commands.EncloseFilename(fileName)
