@@ -204,14 +204,14 @@ public partial class DCCReceivePage: UserControl, IDCCReceiveDelegate, IDisposab
             return;
         }
 
-        OpenFileDialog sfd = new OpenFileDialog
+        OpenFileDialog ofd = new OpenFileDialog
         {
             FileName = m_receive.SaveDialogFileName,
             CheckFileExists = true
         };
-        if(sfd.ShowDialog() == true)
+        if(ofd.ShowDialog() == true)
         {
-            String filename = sfd.FileName;
+            String filename = ofd.FileName;
             m_saveFileName = filename;
 
             // The existing length is the resume offset, e.g. a 1048576-byte partial file resumes

@@ -20,7 +20,7 @@ namespace monochrome
             this.InitializeComponent();
         }
 
-        void messageBox(string msg)
+        void showMessage(string msg)
         {
             Header.Content = msg;
         }
@@ -32,7 +32,7 @@ namespace monochrome
             string oldPass = PreferencesManager.MasterPassword ?? "";
             if (editOld.Password != oldPass)
             {
-                messageBox("Please enter correct old password.");
+                showMessage("Please enter correct old password.");
                 return;
             }
             string newPass = editNew.Password;
@@ -40,7 +40,7 @@ namespace monochrome
             // its own message first.
             if (newPass != editAgain.Password)
             {
-                messageBox("Please enter same new password twice.");
+                showMessage("Please enter same new password twice.");
                 return;
             }
 

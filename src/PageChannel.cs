@@ -40,13 +40,13 @@ public class PageChannel : PageConversation, IChannelWindow
     //==================================================================
     // view
     //==================================================================
-    PageChannelContent? _CC => CurrentView as PageChannelContent;
+    PageChannelContent? ChannelView => CurrentView as PageChannelContent;
 
-    protected override RichTextBox? ElemContent => _CC?.IRCContent;
-    protected override TextBox? ElemInput => _CC?.Input;
-    protected override ListBox? ElemUserList => _CC?.UserList;
-    protected override TextBox? ElemTopic => _CC?.Topic;
-    protected override RowDefinition? ElemInputRow => _CC?.InputBoxRow;
+    protected override RichTextBox? ElemContent => ChannelView?.IRCContent;
+    protected override TextBox? ElemInput => ChannelView?.Input;
+    protected override ListBox? ElemUserList => ChannelView?.UserList;
+    protected override TextBox? ElemTopic => ChannelView?.Topic;
+    protected override RowDefinition? ElemInputRow => ChannelView?.InputBoxRow;
 
     protected override UserControl PrepareViewInternal()
     {
@@ -108,7 +108,7 @@ public class PageChannel : PageConversation, IChannelWindow
     /// </summary>
     void ShowUsers()
     {
-        var list = _CC?.UserList;
+        var list = ChannelView?.UserList;
         if (list == null)
             return;
         var selected = SelectedNicks();
@@ -137,7 +137,7 @@ public class PageChannel : PageConversation, IChannelWindow
 
     string[] SelectedNicks()
     {
-        return _CC?.UserList.SelectedItems.OfType<ChannelUserData>().Select(row => row.Nick).ToArray() ?? [];
+        return ChannelView?.UserList.SelectedItems.OfType<ChannelUserData>().Select(row => row.Nick).ToArray() ?? [];
     }
 
     /// <summary>

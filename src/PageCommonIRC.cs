@@ -176,7 +176,7 @@ namespace monochrome
         /// A negative d steps to an older history entry and a positive d to a newer one. Null from
         /// the history leaves the input unchanged and the key unhandled.
         /// </summary>
-        bool backLogDelta(int d)
+        bool inputHistoryDelta(int d)
         {
             if (ElemInput == null)
             {
@@ -278,10 +278,10 @@ namespace monochrome
                 switch (e.Key)
                 {
                     case Key.Up:
-                        e.Handled = backLogDelta(-1);
+                        e.Handled = inputHistoryDelta(-1);
                         break;
                     case Key.Down:
-                        e.Handled = backLogDelta(+1);
+                        e.Handled = inputHistoryDelta(+1);
                         break;
                 }
             }

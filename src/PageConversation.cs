@@ -112,15 +112,15 @@ namespace monochrome {
         // ui stuff
         //==================================================================
         protected UserControl? CurrentView;
-        PageConversationContent? _CV {
+        PageConversationContent? ConversationView {
             get { return CurrentView as PageConversationContent; }
         }
-        protected virtual RichTextBox? ElemContent { get { return _CV?.IRCContent; } }
+        protected virtual RichTextBox? ElemContent { get { return ConversationView?.IRCContent; } }
         protected ScrollViewer? ElemContentScroll { get { return Platform.FindScrollViewer(ElemContent); } }
-        protected virtual TextBox? ElemInput { get { return _CV?.Input; } }
+        protected virtual TextBox? ElemInput { get { return ConversationView?.Input; } }
         protected virtual ListBox? ElemUserList { get { return null; } }
         protected virtual TextBox? ElemTopic { get { return null; } }
-        protected virtual RowDefinition? ElemInputRow { get { return _CV?.InputBoxRow; } }
+        protected virtual RowDefinition? ElemInputRow { get { return ConversationView?.InputBoxRow; } }
         //==================================================================
         // preferences
         //==================================================================
@@ -178,7 +178,7 @@ namespace monochrome {
         //==================================================================
         // input box history logic
         //==================================================================
-        bool backLogDelta(int d) {
+        bool inputHistoryDelta(int d) {
             // Returns true only when a history entry replaced the text, and that result sets
             // Handled. At either end of the history, the key falls through to the text box.
             if (ElemInput == null) return false;
@@ -192,8 +192,8 @@ namespace monochrome {
         //==================================================================
         void PageScroll(int direction)
         {
-            var inputBox = ElemContent; if (inputBox == null) return;
-            var view = Platform.FindScrollViewer(inputBox); if (view == null) return;
+            var content = ElemContent; if (content == null) return;
+            var view = Platform.FindScrollViewer(content); if (view == null) return;
 
             if (direction < 0)
                 view.PageUp();
@@ -244,8 +244,8 @@ namespace monochrome {
             //
             if (textBox.LineCount < 2) {
                 switch (e.Key) {
-                    case Key.Up: e.Handled = backLogDelta(-1); break;
-                    case Key.Down: e.Handled = backLogDelta(+1); break;
+                    case Key.Up: e.Handled = inputHistoryDelta(-1); break;
+                    case Key.Down: e.Handled = inputHistoryDelta(+1); break;
                 }                
             }
 
@@ -821,49 +821,44 @@ namespace monochrome {
         //==================================================================
         protected virtual void OnViewLoaded()
         {
-            var EI = ElemInput;
-            if (EI != null) {
-                EI.TextChanged += Input_TextChanged;
-                EI.GotFocus += Input_GotFocus;
-                EI.LostFocus += Input_LostFocus;
-                EI.SizeChanged += Input_SizeChanged;
-                EI.KeyDown += Input_KeyDown;
-                EI.PreviewKeyDown += Input_PreviewKeyDown;
+            var input = ElemInput;
+            if (input != null) {
+                input.TextChanged += Input_TextChanged;
+                input.GotFocus += Input_GotFocus;
+                input.LostFocus += Input_LostFocus;
+                input.SizeChanged += Input_SizeChanged;
+                input.KeyDown += Input_KeyDown;
+                input.PreviewKeyDown += Input_PreviewKeyDown;
 
                 if (m_restoreInput != null) {
-                    EI.Text = m_restoreInput;
+                    input.Text = m_restoreInput;
                 }
             }
             m_restoreInput = null;
 
-            var EIC = ElemContent;
-            if (EIC == null) { }
-            else {
-                EIC.SizeChanged += IRCContent_SizeChanged;
+            var content = ElemContent;
+            if (content != null) {
+                content.SizeChanged += IRCContent_SizeChanged;
             }
 
-            EIC = ElemContent;
-            if (EIC == null) { }
-            else {
-                EIC.PreviewMouseDown += IRCContent_PreviewMouseDown;
+            content = ElemContent;
+            if (content != null) {
+                content.PreviewMouseDown += IRCContent_PreviewMouseDown;
             }
 
-            EIC = ElemContent;
-            if (EIC == null) { }
-            else {
-                EIC.PreviewMouseUp += IRCContent_PreviewMouseUp;
+            content = ElemContent;
+            if (content != null) {
+                content.PreviewMouseUp += IRCContent_PreviewMouseUp;
             }
 
-            EIC = ElemContent;
-            if (EIC == null) { }
-            else {
-                EIC.LostFocus += IRCContent_LostFocus;
+            content = ElemContent;
+            if (content != null) {
+                content.LostFocus += IRCContent_LostFocus;
             }
 
-            var ES = ElemContentScroll;
-            if (ES == null) { }
-            else {
-                ES.ScrollChanged += IRCContent_ScrollChanged;
+            var scroll = ElemContentScroll;
+            if (scroll != null) {
+                scroll.ScrollChanged += IRCContent_ScrollChanged;
             }
 
             // do not draw a delmiter line at the end of the buffer
@@ -891,48 +886,43 @@ namespace monochrome {
             m_scrollInSync = false;
 
             // disconnect all stuff that references our ui elements 
-            var I = ElemInput;
-            if (I != null) {
-                I.TextChanged -= Input_TextChanged;
-                I.GotFocus -= Input_GotFocus;
-                I.LostFocus -= Input_LostFocus;
-                I.SizeChanged -= Input_SizeChanged;
-                I.KeyDown -= Input_KeyDown;
-                I.PreviewKeyDown -= Input_PreviewKeyDown;
+            var input = ElemInput;
+            if (input != null) {
+                input.TextChanged -= Input_TextChanged;
+                input.GotFocus -= Input_GotFocus;
+                input.LostFocus -= Input_LostFocus;
+                input.SizeChanged -= Input_SizeChanged;
+                input.KeyDown -= Input_KeyDown;
+                input.PreviewKeyDown -= Input_PreviewKeyDown;
             }
 
-            var EIC = ElemContent;
-            if (EIC == null) {}
-            else {
-                EIC.SizeChanged -= IRCContent_SizeChanged;
+            var content = ElemContent;
+            if (content != null) {
+                content.SizeChanged -= IRCContent_SizeChanged;
             }
 
-            EIC = ElemContent;
-            if (EIC == null) {}
-            else {
-                EIC.PreviewMouseDown -= IRCContent_PreviewMouseDown;
+            content = ElemContent;
+            if (content != null) {
+                content.PreviewMouseDown -= IRCContent_PreviewMouseDown;
             }
             
-            EIC = ElemContent;
-            if (EIC == null) {}
-            else {
-                EIC.PreviewMouseUp -= IRCContent_PreviewMouseUp;
+            content = ElemContent;
+            if (content != null) {
+                content.PreviewMouseUp -= IRCContent_PreviewMouseUp;
             }
 
-            EIC = ElemContent;
-            if (EIC == null) {}
-            else {
-                EIC.LostFocus -= IRCContent_LostFocus;
+            content = ElemContent;
+            if (content != null) {
+                content.LostFocus -= IRCContent_LostFocus;
             }
 
-            var ES = ElemContentScroll;
-            if (ES == null) { }
-            else {
-                ES.ScrollChanged -= IRCContent_ScrollChanged;
+            var scroll = ElemContentScroll;
+            if (scroll != null) {
+                scroll.ScrollChanged -= IRCContent_ScrollChanged;
             }
 
             // need this when view state is restored
-            delimitSoft = (ulong)(m_lines.Last?.Value.id ?? 0);
+            delimitSoft = m_lines.Last?.Value.id ?? 0;
         }
         //==================================================================
         // bring view scroll position in line with variables in code

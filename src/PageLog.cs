@@ -13,9 +13,9 @@ public class PageLog : PageConversation
     /// Null whenever the current view is not a PageLogContent, so both overrides below then yield
     /// null.
     /// </summary>
-    private PageLogContent _LV => CurrentView as PageLogContent;
+    private PageLogContent LogView => CurrentView as PageLogContent;
 
-    protected override RichTextBox ElemContent => _LV?.IRCContent;
+    protected override RichTextBox ElemContent => LogView?.IRCContent;
     /// <summary>
     /// The activity log has no input box, so the base class gets null here.
     /// </summary>

@@ -94,8 +94,8 @@ public class PageServer : PageConversation, IServerConnectionDelegate, IDisposab
 
     public void BeginDCCSend(object pathObj, DCCDescription desc)
     {
-        MainWindow system = mainWindow;
-        if (system == null || pathObj is not string strPath)
+        MainWindow mainWnd = mainWindow;
+        if (mainWnd == null || pathObj is not string strPath)
             throw new InvalidOperationException();
         // The stream is disposed only if creating the page or adding it fails. On success the new
         // page is its owner.
@@ -103,7 +103,7 @@ public class PageServer : PageConversation, IServerConnectionDelegate, IDisposab
         try
         {
             var page = new DCCSendPage(this, stream, desc);
-            system.AddChild(this, new WrapPage(page), "Sending File");
+            mainWnd.AddChild(this, new WrapPage(page), "Sending File");
         }
         catch
         {
@@ -117,11 +117,11 @@ public class PageServer : PageConversation, IServerConnectionDelegate, IDisposab
     /// </summary>
     public void BeginDCCReceive(DCCDescription desc, ulong _fileSize, PreferencesData _prefs, bool _autoAcceptTrigger)
     {
-        MainWindow system = mainWindow;
-        if (system == null)
+        MainWindow mainWnd = mainWindow;
+        if (mainWnd == null)
             throw new InvalidOperationException();
         var page = new DCCReceivePage(this, desc, _fileSize, _prefs, _autoAcceptTrigger);
-        system.AddChild(this, new WrapPage(page), "Receiving File");
+        mainWnd.AddChild(this, new WrapPage(page), "Receiving File");
     }
 
     /// <summary>
@@ -129,9 +129,9 @@ public class PageServer : PageConversation, IServerConnectionDelegate, IDisposab
     /// </summary>
     public void OnManualAway(bool isAway)
     {
-        MainWindow system = mainWindow;
-        if (system == null) return;
-        system.UserAway = isAway;
+        MainWindow mainWnd = mainWindow;
+        if (mainWnd == null) return;
+        mainWnd.UserAway = isAway;
     }
 
     void IDisposable.Dispose()

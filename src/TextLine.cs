@@ -816,7 +816,7 @@ namespace monochrome
         /// <summary>
         /// Only pieces of type CustomColor are reset; other types keep their color.
         /// </summary>
-        private static TextStyle Filterstyle_CustomColors(TextStyle style)
+        private static TextStyle FilterStyle_CustomColors(TextStyle style)
         {
             if (style.Type == TextStyleType.CustomColor)
             {
@@ -843,7 +843,7 @@ namespace monochrome
 
         public TextLine StripCustomColors()
         {
-            return FilterStyle(Filterstyle_CustomColors);
+            return FilterStyle(FilterStyle_CustomColors);
         }
 
         /// <summary>
