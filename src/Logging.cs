@@ -142,14 +142,14 @@ namespace monochrome
          PreferencesData prefs = PreferencesManager.Current;
          if (prefs.useLogging)
          {
-            string? logFilePathApp = prefs.loggingPath;
+            string? logPath = prefs.loggingPath;
 
             // File name expansion: expand relative paths.
-            var prefsFilePath = PreferencesManager.AppPath;
-            if (prefsFilePath != null)
-               logFilePathApp = ExpandRelative(logFilePathApp, prefsFilePath);
+            var appPath = PreferencesManager.AppPath;
+            if (appPath != null)
+               logPath = ExpandRelative(logPath, appPath);
 
-            string logDir = Path.Combine(logFilePathApp, server);
+            string logDir = Path.Combine(logPath, server);
             string logFileName;
 
             if (context == null)

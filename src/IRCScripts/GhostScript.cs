@@ -22,7 +22,7 @@ namespace monochrome.IRCScripts
                     ctx.Command(NickServ.Command("GHOST", nick, password));
                     Func<IRCEvent, object?> answer = NickServ.Answer;
                     var text = (string)await es.WaitFor(answer);
-                    if (Lingustics.IsMsgPasswordIncorrect(text) || Lingustics.IsMsgNickNotRegistered(text))
+                    if (Linguistics.IsMsgPasswordIncorrect(text) || Linguistics.IsMsgNickNotRegistered(text))
                         throw new Exception(text);
 
                     ctx.Command(new IRCCommand("NICK", nick));

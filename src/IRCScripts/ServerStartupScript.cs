@@ -91,12 +91,12 @@ namespace monochrome.IRCScripts
                     Func<IRCEvent, object?> verdict = ev =>
                     {
                         var text = NickServ.Answer(ev);
-                        return text != null && (Lingustics.IsMsgSuccessfullyIdentified(text)
-                            || Lingustics.IsMsgPasswordIncorrect(text)
-                            || Lingustics.IsMsgNickNotRegistered(text)) ? text : null;
+                        return text != null && (Linguistics.IsMsgSuccessfullyIdentified(text)
+                            || Linguistics.IsMsgPasswordIncorrect(text)
+                            || Linguistics.IsMsgNickNotRegistered(text)) ? text : null;
                     };
                     var answer = (string)await es.WaitFor(verdict);
-                    ctx.PrintOutput(Lingustics.IsMsgSuccessfullyIdentified(answer)
+                    ctx.PrintOutput(Linguistics.IsMsgSuccessfullyIdentified(answer)
                         ? "Identified with NickServ"
                         : "Could not identify: " + answer);
                 }

@@ -92,7 +92,7 @@ internal class Formatting
         {
             try
             {
-                monochrome.TextLine prefix = new monochrome.TextLine();
+                monochrome.TextLine modeParams = new monochrome.TextLine();
 
                 string actions = "";
                 bool actionSign = false;
@@ -112,11 +112,11 @@ internal class Formatting
                     {
                         // Parameters follow the mode letters in the same order, and nick
                         // parameters get the nick style.
-                        prefix += monochrome.TextLine.Simple(" ", style) + monochrome.TextLine.Simple(m.param, m.paramIsNick ? nameStyle : style);
+                        modeParams += monochrome.TextLine.Simple(" ", style) + monochrome.TextLine.Simple(m.param, m.paramIsNick ? nameStyle : style);
                     }
                 }
 
-                modesLine = monochrome.TextLine.Simple(actions, style) + prefix;
+                modesLine = monochrome.TextLine.Simple(actions, style) + modeParams;
             }
             catch
             {

@@ -2,7 +2,7 @@ using System;
 
 namespace monochrome
 {
-   class Lingustics
+   class Linguistics
    {
       public static StringComparer WordComparer
       {
