@@ -839,20 +839,8 @@ namespace monochrome {
             var content = ElemContent;
             if (content != null) {
                 content.SizeChanged += IRCContent_SizeChanged;
-            }
-
-            content = ElemContent;
-            if (content != null) {
                 content.PreviewMouseDown += IRCContent_PreviewMouseDown;
-            }
-
-            content = ElemContent;
-            if (content != null) {
                 content.PreviewMouseUp += IRCContent_PreviewMouseUp;
-            }
-
-            content = ElemContent;
-            if (content != null) {
                 content.LostFocus += IRCContent_LostFocus;
             }
 
@@ -899,20 +887,8 @@ namespace monochrome {
             var content = ElemContent;
             if (content != null) {
                 content.SizeChanged -= IRCContent_SizeChanged;
-            }
-
-            content = ElemContent;
-            if (content != null) {
                 content.PreviewMouseDown -= IRCContent_PreviewMouseDown;
-            }
-            
-            content = ElemContent;
-            if (content != null) {
                 content.PreviewMouseUp -= IRCContent_PreviewMouseUp;
-            }
-
-            content = ElemContent;
-            if (content != null) {
                 content.LostFocus -= IRCContent_LostFocus;
             }
 
